@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Ink;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using SuperTowerDefense.Components;
+
+namespace SuperTowerDefense.levels
+{
+	public partial class Lv3 : UserControl
+	{
+		public Canvas BackgroundRoot { get { return background; } }
+		public Canvas Objects { get { return objects; } }
+		public Canvas Overlay { get { return overlay; } }
+		public Canvas Testing { get { return testing; } }
+		public StackPanel PathFinding { get { return pathFinding; } }
+		public InkPresenter Tracks { get { return tracks; } }
+		
+		List<WeatherElement> Elements = new List<WeatherElement>();
+		
+		public Lv3()
+		{
+			InitializeComponent();
+			
+			Setup();
+		}
+		
+		private void Setup()
+		{
+			Image e;
+			WeatherElement item;
+			double speed;
+			int tmp;
+			
+			// snow
+			for (int i = 0; i < 40; i++)
+			{
+				tmp = 1;
+				// Speed falls in the range 6 to 7; the lower half picks the second flake image, so
+				// the two images tell slow flakes from fast ones.
+				speed = Common.Random.NextDouble() + 6;
+				
+				if (speed < 6.5)
+				{
+					tmp = 2;
+				}
+				
+				e = new Image()
+				{	Source = new BitmapImage(new Uri("../images/backgrounds/flakes" + tmp + ".png", UriKind.Relative)),
+					Stretch = Stretch.None,
+				};
+				
+				// Start positions are spread over a 670 by 416 area of the flakes layer.
+				Canvas.SetLeft(e, Common.Random.Next(670));
+				Canvas.SetTop(e, Common.Random.Next(416));
+				flakes.Children.Add(e);
+				
+				// Each flake drifts left and down at equal rates on both axes; for example, speed
+				// 6.3 gives a direction of (-7.3, 7.3).
+				item = new WeatherElement()
+				{	Image = e,
+					Direction = new Point(-1 - speed, 1 + speed),
+					Repeat = true,
+					UseMovement = true,
+				};
+				
+				Elements.Add(item);
+			}
+		}
+		
+		/// <summary>
+		/// Steps every flake once and must be called each frame to animate the snow.
+		/// </summary>
+		public void Update()
+		{
+			foreach (var item in Elements)
+			{
+				item.Update();
+			}
+		}
+	}
+}
