@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -369,6 +368,7 @@ namespace SuperTowerDefense
         private void startGame_Click(object sender, RoutedEventArgs e)
         {
             ((Button)startGameDialog.GetButton("ok")).IsEnabled = true;   
+            InitPreviewMap();
             startGameDialog.ShowAsModal();
         }
 
@@ -405,7 +405,7 @@ namespace SuperTowerDefense
                     int gridX = (int)(p.X / 32) + 1;
                     int gridY = (int)(p.Y / 32) + 1;
 
-                    if (_level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Blank || _level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Object)
+                    if (_level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Empty || _level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Object)
                     {
                         //It's OK to build here
                         GameUnit unit = CreateUnit(_toBuild);
@@ -507,7 +507,7 @@ namespace SuperTowerDefense
                     if (ci.Content is GameUnit)
                     {
                         GameUnit u = (GameUnit)ci.Content;
-                        if (u.MovementType == MovementType.None)
+                        if (u.MovementType == GameUnitMovementType.Static)
                         {
                             occupyingSpace = true;
                             if (_toPlace != null)
@@ -529,9 +529,9 @@ namespace SuperTowerDefense
                             _toPlace.IsHitTestVisible = false;
                             _toPlaceMarker.Visibility = Visibility.Visible;
 
-                            if (_level.LocalPlayer.Money >= _toBuild.Cost && _level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Blank)
+                            if (_level.LocalPlayer.Money >= _toBuild.Cost && _level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Empty)
                             {
-                                valid = (ci.Type == GridElement.Blank || ci.Type == GridElement.Object);
+                                valid = (ci.Type == GridElement.Empty || ci.Type == GridElement.Object);
                             }
                             else
                             {
@@ -837,7 +837,7 @@ namespace SuperTowerDefense
                         _toPlace.Visibility = Visibility.Collapsed;
                         GameRoot.Children.Add(_toPlace);
 
-                        double reload = _toBuild.Reload / 30;
+                        double reload = _toBuild.Reload / 30.0;
 
                         ElementUnitName.Text = _toBuild.DisplayName;
                         ElementTargets.Text = _toBuild.Targets.ToString();
@@ -858,7 +858,7 @@ namespace SuperTowerDefense
         {
             if (_selectedUnit != null)
             {
-                double reload = _selectedUnit.ReloadSpeed / 30;
+                double reload = _selectedUnit.ReloadSpeed / 30.0;
                 double maxHealth = _selectedUnit._health.MaxValue * 100;
                 ElementUnitName.Text = _selectedUnit.BuildItem.DisplayName;
                 ElementViewReload.Text = Math.Round(reload, 2).ToString() + "s";

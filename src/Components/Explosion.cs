@@ -11,7 +11,7 @@ namespace SuperTowerDefense.Components
         {
             base.Update();
             // Deletes itself once its animation stops playing.
-            if (PlayState == GameVisualPlayState.Stopped)
+            if (PlayState == PlayState.Stopped)
             {
                 Delete();
             }

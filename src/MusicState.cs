@@ -1,0 +1,4 @@
+namespace SuperTowerDefense
+{
+    public enum MusicState { Stopped, Playing, FadingIn, FadingOut }
+}

@@ -1,0 +1,154 @@
+// Stand-in for the Silverlight runtime (System.Windows.Controls): panels, content controls, text,
+// images and media elements. Plain: no layout, no drawing, no sound.
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace System.Windows.Controls
+{
+    public enum Orientation { Vertical, Horizontal }
+
+    public class UIElementCollection : IEnumerable<UIElement>
+    {
+        private readonly List<UIElement> _items = new List<UIElement>();
+
+        public int Count { get { return _items.Count; } }
+        public UIElement this[int index] { get { return _items[index]; } }
+        public void Add(UIElement element) { _items.Add(element); }
+        public void Insert(int index, UIElement element) { _items.Insert(index, element); }
+        public bool Remove(UIElement element) { return _items.Remove(element); }
+        public void RemoveAt(int index) { _items.RemoveAt(index); }
+        public void Clear() { _items.Clear(); }
+        public bool Contains(UIElement element) { return _items.Contains(element); }
+        public IEnumerator<UIElement> GetEnumerator() { return _items.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return _items.GetEnumerator(); }
+    }
+
+    public class Panel : FrameworkElement
+    {
+        public UIElementCollection Children { get; } = new UIElementCollection();
+    }
+
+    public class Canvas : Panel
+    {
+        public static readonly DependencyProperty LeftProperty = new DependencyProperty(0.0);
+        public static readonly DependencyProperty TopProperty = new DependencyProperty(0.0);
+        public static readonly DependencyProperty ZIndexProperty = new DependencyProperty(0);
+
+        public static double GetLeft(UIElement element) { return (double)element.GetValue(LeftProperty); }
+        public static void SetLeft(UIElement element, double value) { element.SetValue(LeftProperty, value); }
+        public static double GetTop(UIElement element) { return (double)element.GetValue(TopProperty); }
+        public static void SetTop(UIElement element, double value) { element.SetValue(TopProperty, value); }
+        public static int GetZIndex(UIElement element) { return (int)element.GetValue(ZIndexProperty); }
+        public static void SetZIndex(UIElement element, int value) { element.SetValue(ZIndexProperty, value); }
+    }
+
+    public class Grid : Panel { }
+
+    public class StackPanel : Panel
+    {
+        public Orientation Orientation { get; set; }
+    }
+
+    public class InkPresenter : Canvas { }
+
+    public class ContentControl : FrameworkElement
+    {
+        public object Content { get; set; }
+    }
+
+    public class UserControl : ContentControl { }
+
+    public class Button : Primitives.ButtonBase { }
+
+    public class TextBlock : FrameworkElement
+    {
+        public string Text { get; set; } = string.Empty;
+        public FontFamily FontFamily { get; set; }
+        public double FontSize { get; set; }
+        public Brush Foreground { get; set; }
+        public TextAlignment TextAlignment { get; set; }
+        public TextWrapping TextWrapping { get; set; }
+    }
+
+    public class Image : FrameworkElement
+    {
+        private ImageSource _source;
+
+        public Stretch Stretch { get; set; }
+        public event EventHandler<RoutedEventArgs> ImageOpened;
+        public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
+
+        /// <summary>
+        /// Setting a bitmap loads it on the next frame, as the plug-in loads images
+        /// asynchronously: ImageOpened when its file is found, ImageFailed when not.
+        /// </summary>
+        public ImageSource Source
+        {
+            get { return _source; }
+            set
+            {
+                _source = value;
+                var bitmap = value as BitmapImage;
+                if (bitmap != null)
+                {
+                    Deployment.Current.Dispatcher.BeginInvoke(() => Load(bitmap));
+                }
+            }
+        }
+
+        private void Load(BitmapImage bitmap)
+        {
+            if (bitmap != _source)
+            {
+                return;
+            }
+            try
+            {
+                bitmap.ReadHeader();
+            }
+            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
+            {
+                ImageFailed?.Invoke(this, new ExceptionRoutedEventArgs(error));
+                return;
+            }
+            ImageOpened?.Invoke(this, new RoutedEventArgs());
+        }
+    }
+
+    /// <summary> Plays nothing: no sound is played and no media event is raised. </summary>
+    public class MediaElement : FrameworkElement
+    {
+        public Uri Source { get; set; }
+        public double Volume { get; set; } = 0.5;
+        public bool AutoPlay { get; set; } = true;
+        public TimeSpan Position { get; set; }
+        public event RoutedEventHandler MediaOpened;
+        public event RoutedEventHandler MediaEnded;
+        public void Play() { }
+        public void Stop() { Position = TimeSpan.Zero; }
+    }
+
+    public static class ToolTipService
+    {
+        public static void SetToolTip(DependencyObject element, object value) { }
+    }
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    public class ButtonBase : ContentControl
+    {
+        public bool IsEnabled { get; set; } = true;
+        public event RoutedEventHandler Click;
+
+        internal void RaiseClick() { Click?.Invoke(this, new RoutedEventArgs()); }
+    }
+}
+
+namespace System.Windows.Ink
+{
+    public class Stroke { }
+}
