@@ -98,7 +98,7 @@ namespace SuperTowerDefense.Components
         {
             if (!IsDead && HP < _health.MaxValue)
             {
-                HP = Math.Min(_health.MaxValue, HP + 0.0005);
+                HP = Math.Min(_health.MaxValue, HP + 0.0001);
             }
         }
 
