@@ -198,8 +198,11 @@ namespace System.Windows
     /// </summary>
     public static class Plugin
     {
+        /// <summary> One application at a time: what an earlier one left running stops. </summary>
         public static void Start(Application app, IDictionary<string, string> initParams)
         {
+            CompositionTarget.Detach();
+            Media.Animation.Storyboard.StopAll();
             app.RaiseStartup(initParams);
         }
 

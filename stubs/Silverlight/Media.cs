@@ -81,6 +81,7 @@ namespace System.Windows.Media
         public static event EventHandler Rendering;
 
         internal static void RaiseRendering() { Rendering?.Invoke(null, EventArgs.Empty); }
+        internal static void Detach() { Rendering = null; }
     }
 }
 
@@ -193,6 +194,8 @@ namespace System.Windows.Media.Animation
                 Running.Add(this);
             }
         }
+
+        internal static void StopAll() { Running.Clear(); }
 
         internal static void AdvanceAll(double seconds)
         {

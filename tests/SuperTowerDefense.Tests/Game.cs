@@ -76,18 +76,22 @@ namespace SuperTowerDefense.Tests
             }
         }
 
-        /// <summary> Runs frames until the condition holds, for at most the given frames or seconds. </summary>
-        public bool TickUntil(Func<bool> condition, int maxFrames = 10000, double seconds = 20)
+        /// <summary> Runs frames until the condition holds, for at most the given frames. </summary>
+        public bool TickUntil(Func<bool> condition, int maxFrames = 10000)
         {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            for (int i = 0; i < maxFrames && DateTime.UtcNow < end; i++)
+            for (int i = 0; i < maxFrames && !condition(); i++)
             {
-                if (condition())
-                {
-                    return true;
-                }
                 Plugin.Frame();
-                System.Threading.Thread.Sleep(0);
+            }
+            return condition();
+        }
+
+        /// <summary> Runs frames while waiting for the service to answer, for at most ten seconds. </summary>
+        public bool WaitFor(Func<bool> condition)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end && !condition(); System.Threading.Thread.Sleep(10))
+            {
+                Plugin.Frame();
             }
             return condition();
         }
@@ -116,13 +120,29 @@ namespace SuperTowerDefense.Tests
             Tick(2);
         }
 
-        /// <summary> Picks build item I and places it on the cell under the given point of the map. </summary>
-        public void Build(int item, double x, double y)
+        public List<GameUnit> Enemies
+        {
+            get { return (List<GameUnit>)typeof(Level).GetField("_enemyUnits", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Level); }
+        }
+
+        public void Select(int item)
         {
             Assert.True(Plugin.Click((ButtonBase)Named<System.Windows.Controls.Panel>("ElementBuildItemsPanel").Children[item]));
+        }
+
+        /// <summary> The mouse moves to a point of the map and presses there. </summary>
+        public void Press(double x, double y)
+        {
             var root = Named<UIElement>("GameRoot");
             Plugin.MouseMove(root, new Point(x, y));
             Plugin.MouseDown(root, new Point(x, y));
+        }
+
+        /// <summary> Places the selected build item on a grid cell; returns the tower standing there. </summary>
+        public GameUnit Place(int gridX, int gridY)
+        {
+            Press((gridX - 1) * 32 + 16, (gridY - 1) * 32 + 16);
+            return Level.PathFindingMap.Get(gridX, gridY).Content as GameUnit;
         }
     }
 }
