@@ -5,7 +5,7 @@ using System.Windows.Controls;
 
 namespace Liquid
 {
-    public enum DialogButtons { None, Ok, Cancel }
+    public enum DialogButtons { None, Ok }
 
     public class DialogEventArgs : System.EventArgs { }
 

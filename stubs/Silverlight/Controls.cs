@@ -109,9 +109,9 @@ namespace System.Windows.Controls
             {
                 bitmap.ReadHeader();
             }
-            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
+            catch (IOException)
             {
-                ImageFailed?.Invoke(this, new ExceptionRoutedEventArgs(error));
+                ImageFailed?.Invoke(this, new ExceptionRoutedEventArgs());
                 return;
             }
             ImageOpened?.Invoke(this, new RoutedEventArgs());

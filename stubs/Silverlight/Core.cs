@@ -18,7 +18,6 @@ namespace System.Windows
         public Point(double x, double y) { X = x; Y = y; }
         public double X { get; set; }
         public double Y { get; set; }
-        public override string ToString() { return X + "," + Y; }
     }
 
     public struct Size
@@ -59,11 +58,7 @@ namespace System.Windows
     public class RoutedEventArgs : EventArgs { }
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 
-    public class ExceptionRoutedEventArgs : RoutedEventArgs
-    {
-        public ExceptionRoutedEventArgs(Exception error) { ErrorException = error; }
-        public Exception ErrorException { get; }
-    }
+    public class ExceptionRoutedEventArgs : RoutedEventArgs { }
 
     public sealed class DependencyProperty
     {

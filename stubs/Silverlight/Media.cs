@@ -37,8 +37,7 @@ namespace System.Windows.Media
 
     public class FontFamily
     {
-        public FontFamily(string source) { Source = source; }
-        public string Source { get; }
+        public FontFamily(string familyName) { }
     }
 
     public class Transform : DependencyObject { }

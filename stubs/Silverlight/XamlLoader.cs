@@ -57,7 +57,7 @@ namespace System.Windows.Markup
                 {
                     continue;
                 }
-                if (attribute.Name == XName.Get("Name", XamlNamespace) || (attribute.Name.LocalName == "Name" && target is FrameworkElement))
+                if (attribute.Name == XName.Get("Name", XamlNamespace))
                 {
                     _scope.Names[attribute.Value] = target;
                     if (target is FrameworkElement)
@@ -191,7 +191,7 @@ namespace System.Windows.Markup
             if (type == typeof(Thickness))
             {
                 n = Numbers(text);
-                return n.Length == 1 ? new Thickness(n[0], n[0], n[0], n[0]) : new Thickness(n[0], n[1], n[2], n[3]);
+                return new Thickness(n[0], n[1], n[2], n[3]);
             }
             if (type == typeof(Point))
             {

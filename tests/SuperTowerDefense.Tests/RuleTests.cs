@@ -179,6 +179,13 @@ namespace SuperTowerDefense.Tests
             Assert.Equal(new object[] { crasher }, deaths);
             tank.WeaponHit(bullet);
             Assert.Single(deaths);
+
+            var human = new HumanPlayer("", 0, 0) { HP = 0.5 };
+            human.UpdateEnergyRecovery();
+            Assert.True(human.HP > 0.5);
+            human.HP = 1;
+            human.UpdateEnergyRecovery();
+            Assert.Equal(1, human.HP);
         }
 
         [Fact]
@@ -200,6 +207,10 @@ namespace SuperTowerDefense.Tests
             Assert.Equal(200, enemy.Value);
             Assert.Equal(1, tower.Kills);
             Assert.DoesNotContain(enemy, game.Enemies);
+            var overlay = (System.Windows.Controls.Canvas)((FrameworkElement)game.Level.Children[0]).FindName("overlay");
+            Assert.Contains(overlay.Children, c => c is Explosion);
+            Assert.Contains(overlay.Children, c => c is Debris);
+            Assert.True(game.TickUntil(() => !overlay.Children.Any(c => c is Explosion || c is Debris), 200));
 
             for (int i = 1; i < 50; i++)
             {
