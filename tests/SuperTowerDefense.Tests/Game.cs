@@ -41,8 +41,6 @@ namespace SuperTowerDefense.Tests
             Website = "http://127.0.0.1:" + port + "/";
         }
 
-        public static HighscoreServer.HighscoreService Service { get { return _service; } }
-
         public Game(string user = null)
         {
             var initParams = new Dictionary<string, string>() { { "website", Website } };

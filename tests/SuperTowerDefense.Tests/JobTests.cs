@@ -96,6 +96,8 @@ namespace SuperTowerDefense.Tests
             game.Level.LocalPlayer.Money = 1000;
             Plugin.MouseMove(root, new Point(100, 100));
             Assert.True(game.Field<bool>("_canPlace"));
+            Assert.Same(Application.Current.Resources["RangerGreen"], game.Field<System.Windows.Shapes.Rectangle>("_toPlaceMarker").Fill);
+            Assert.IsType<SolidColorBrush>(Application.Current.Resources["RangerGreen"]);
 
             GameUnit tower = game.Place(4, 4);
             Assert.NotNull(tower);
@@ -111,6 +113,22 @@ namespace SuperTowerDefense.Tests
             Assert.NotNull(game.Place(gridX, gridY));
             Assert.DoesNotContain(ahead, enemy.Path);
             Assert.Equal(game.Level.LocalPlayer.x, enemy.Path.Last().X);
+        }
+
+        [Fact]
+        public void EveryMapStartsAndItsFirstWaveComesIn()
+        {
+            for (int map = 1; map <= 5; map++)
+            {
+                var game = new Game();
+                game.StartMap(map);
+                Assert.Equal(map, game.Level.LevelNo);
+                game.Click("ElementSendWaveButton");
+                game.Tick(2);
+                GameUnit unit = game.Enemies.Single();
+                Assert.Equal("../images/bike1", unit.OriginalImageString);
+                Assert.Equal(32, unit.Width);
+            }
         }
 
         [Fact]
