@@ -76,7 +76,7 @@ namespace SuperTowerDefense.Components
 
             if (WeaponFire != null)
             {
-                WeaponFire(this, new GameVisualEventArgs() { Source = Enemy });
+                WeaponFire(this, new GameVisualEventArgs());
             }
         }
 
