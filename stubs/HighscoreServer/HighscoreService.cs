@@ -49,7 +49,14 @@ namespace HighscoreServer
                     {
                         return;
                     }
-                    Answer(context);
+                    try
+                    {
+                        Answer(context);
+                    }
+                    catch (HttpListenerException)
+                    {
+                        // The caller left before its answer was written; the next request is still served.
+                    }
                 }
             });
         }

@@ -1,5 +1,5 @@
 // Stand-in for the Silverlight runtime (System.Windows.Controls): panels, content controls, text,
-// images and media elements. Plain: no layout, no drawing, no sound.
+// images and media elements. Plain: no layout, no drawing; media play as silence.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -10,32 +10,44 @@ namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
 
+    /// <summary> A panel's children: each one's parent is the panel while it is here. </summary>
     public class UIElementCollection : IEnumerable<UIElement>
     {
         private readonly List<UIElement> _items = new List<UIElement>();
+        private readonly UIElement _owner;
+
+        internal UIElementCollection(UIElement owner) { _owner = owner; }
 
         public int Count { get { return _items.Count; } }
         public UIElement this[int index] { get { return _items[index]; } }
-        public void Add(UIElement element) { _items.Add(element); }
-        public void Insert(int index, UIElement element) { _items.Insert(index, element); }
-        public bool Remove(UIElement element) { return _items.Remove(element); }
-        public void RemoveAt(int index) { _items.RemoveAt(index); }
-        public void Clear() { _items.Clear(); }
+        public void Add(UIElement element) { _items.Add(element); element.Parent = _owner; }
+        public void Insert(int index, UIElement element) { _items.Insert(index, element); element.Parent = _owner; }
+        public bool Remove(UIElement element) { return _items.Remove(element) && Release(element); }
+        public void RemoveAt(int index) { Release(_items[index]); _items.RemoveAt(index); }
+        public void Clear() { _items.ForEach(element => Release(element)); _items.Clear(); }
         public bool Contains(UIElement element) { return _items.Contains(element); }
         public IEnumerator<UIElement> GetEnumerator() { return _items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return _items.GetEnumerator(); }
+
+        private static bool Release(UIElement element)
+        {
+            element.Parent = null;
+            return true;
+        }
     }
 
     public class Panel : FrameworkElement
     {
-        public UIElementCollection Children { get; } = new UIElementCollection();
+        public Panel() { Children = new UIElementCollection(this); }
+
+        public UIElementCollection Children { get; }
     }
 
     public class Canvas : Panel
     {
         public static readonly DependencyProperty LeftProperty = new DependencyProperty(0.0);
         public static readonly DependencyProperty TopProperty = new DependencyProperty(0.0);
-        public static readonly DependencyProperty ZIndexProperty = new DependencyProperty(0);
+        private static readonly DependencyProperty ZIndexProperty = new DependencyProperty(0);
 
         public static double GetLeft(UIElement element) { return (double)element.GetValue(LeftProperty); }
         public static void SetLeft(UIElement element, double value) { element.SetValue(LeftProperty, value); }
@@ -56,7 +68,27 @@ namespace System.Windows.Controls
 
     public class ContentControl : FrameworkElement
     {
-        public object Content { get; set; }
+        private object _content;
+
+        /// <summary> An element set as content has this control as its parent. </summary>
+        public object Content
+        {
+            get { return _content; }
+            set
+            {
+                var old = _content as UIElement;
+                if (old != null)
+                {
+                    old.Parent = null;
+                }
+                _content = value;
+                var element = value as UIElement;
+                if (element != null)
+                {
+                    element.Parent = this;
+                }
+            }
+        }
     }
 
     public class UserControl : ContentControl { }
@@ -118,17 +150,72 @@ namespace System.Windows.Controls
         }
     }
 
-    /// <summary> Plays nothing: no sound is played and no media event is raised. </summary>
+    /// <summary>
+    /// Plays nothing: each source is silence that lasts no time. On the frame after Source is set it
+    /// raises MediaOpened, and plays when AutoPlay is set; on the frame after a play starts it raises
+    /// MediaEnded, unless Stop came first. Stop also rewinds.
+    /// </summary>
     public class MediaElement : FrameworkElement
     {
-        public Uri Source { get; set; }
+        private Uri _source;
+        private bool _playing;
+        private int _plays;
+
         public double Volume { get; set; } = 0.5;
         public bool AutoPlay { get; set; } = true;
         public TimeSpan Position { get; set; }
         public event RoutedEventHandler MediaOpened;
         public event RoutedEventHandler MediaEnded;
-        public void Play() { }
-        public void Stop() { Position = TimeSpan.Zero; }
+
+        public Uri Source
+        {
+            get { return _source; }
+            set
+            {
+                _source = value;
+                Deployment.Current.Dispatcher.BeginInvoke(() => Open(value));
+            }
+        }
+
+        public void Play()
+        {
+            if (_playing)
+            {
+                return;
+            }
+            _playing = true;
+            int play = ++_plays;
+            Deployment.Current.Dispatcher.BeginInvoke(() => End(play));
+        }
+
+        public void Stop()
+        {
+            _playing = false;
+            Position = TimeSpan.Zero;
+        }
+
+        private void Open(Uri source)
+        {
+            if (source != _source)
+            {
+                return;
+            }
+            MediaOpened?.Invoke(this, new RoutedEventArgs());
+            if (AutoPlay)
+            {
+                Play();
+            }
+        }
+
+        private void End(int play)
+        {
+            if (!_playing || play != _plays)
+            {
+                return;
+            }
+            _playing = false;
+            MediaEnded?.Invoke(this, new RoutedEventArgs());
+        }
     }
 
     public static class ToolTipService

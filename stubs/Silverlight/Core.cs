@@ -10,8 +10,8 @@ namespace System.Windows
     public enum Visibility { Visible, Collapsed }
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
-    public enum TextAlignment { Center, Left, Right, Justify }
-    public enum TextWrapping { NoWrap, Wrap }
+    public enum TextAlignment { Center }
+    public enum TextWrapping { Wrap }
 
     public struct Point
     {
@@ -29,24 +29,18 @@ namespace System.Windows
 
     public struct Rect
     {
-        public Rect(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
-        public double Left { get { return X; } }
-        public double Top { get { return Y; } }
-        public double Right { get { return X + Width; } }
-        public double Bottom { get { return Y + Height; } }
+        public Rect(double x, double y, double width, double height) { Left = x; Top = y; Right = x + width; Bottom = y + height; }
+        public double Left { get; }
+        public double Top { get; }
+        public double Right { get; }
+        public double Bottom { get; }
     }
 
     public struct Thickness
     {
-        public Thickness(double left, double top, double right, double bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
-        public double Left { get; set; }
-        public double Top { get; set; }
-        public double Right { get; set; }
-        public double Bottom { get; set; }
+        public Thickness(double left, double top, double right, double bottom) { Left = left; Top = top; }
+        public double Left { get; }
+        public double Top { get; }
     }
 
     public struct Duration
@@ -90,6 +84,9 @@ namespace System.Windows
         public bool UseLayoutRounding { get; set; }
         public Media.Effects.Effect Effect { get; set; }
         public Geometry Clip { get; set; }
+
+        /// <summary> The panel, content control or dialog that holds this element. </summary>
+        internal UIElement Parent;
 
         public event MouseButtonEventHandler MouseLeftButtonDown;
         public event MouseEventHandler MouseMove;
@@ -209,7 +206,7 @@ namespace System.Windows
             CompositionTarget.RaiseRendering();
         }
 
-        /// <summary> Presses a button as a click would: nothing happens when it is disabled or hidden. </summary>
+        /// <summary> Presses a button as a click would: nothing happens when it is disabled or out of reach. </summary>
         public static bool Click(Controls.Primitives.ButtonBase button)
         {
             if (!button.IsEnabled || !Reaches(button))
@@ -247,9 +244,17 @@ namespace System.Windows
             return true;
         }
 
+        /// <summary> Input reaches an element that is hit-test visible when it and all above it are visible. </summary>
         private static bool Reaches(UIElement element)
         {
-            return element.Visibility == Visibility.Visible && element.IsHitTestVisible;
+            for (UIElement above = element; above != null; above = above.Parent)
+            {
+                if (above.Visibility != Visibility.Visible)
+                {
+                    return false;
+                }
+            }
+            return element.IsHitTestVisible;
         }
     }
 }

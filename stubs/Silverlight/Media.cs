@@ -6,16 +6,13 @@ using System.Reflection;
 
 namespace System.Windows.Media
 {
-    public enum Stretch { None, Fill, Uniform, UniformToFill }
+    public enum Stretch { None, Fill }
 
     public struct Color
     {
-        public byte A { get; set; }
-        public byte R { get; set; }
-        public byte G { get; set; }
-        public byte B { get; set; }
+        internal uint Argb { get; private set; }
 
-        public static Color FromArgb(byte a, byte r, byte g, byte b) { return new Color { A = a, R = r, G = g, B = b }; }
+        public static Color FromArgb(byte a, byte r, byte g, byte b) { return new Color { Argb = (uint)(a << 24 | r << 16 | g << 8 | b) }; }
     }
 
     public static class Colors
@@ -88,16 +85,17 @@ namespace System.Windows.Media.Imaging
 {
     public class BitmapImage : ImageSource
     {
-        public BitmapImage(Uri uriSource) { UriSource = uriSource; }
+        private readonly Uri _uriSource;
 
-        public Uri UriSource { get; }
+        public BitmapImage(Uri uriSource) { _uriSource = uriSource; }
+
         public int PixelWidth { get; private set; }
         public int PixelHeight { get; private set; }
 
         /// <summary> Reads the size from the PNG header; a relative URI names a file under the current directory. </summary>
         internal void ReadHeader()
         {
-            string path = UriSource.IsAbsoluteUri ? UriSource.LocalPath : UriSource.OriginalString;
+            string path = _uriSource.IsAbsoluteUri ? _uriSource.LocalPath : _uriSource.OriginalString;
             byte[] header = new byte[24];
             using (var file = File.OpenRead(path))
             {

@@ -181,18 +181,11 @@ namespace System.Windows.Markup
             double[] n;
             if (type == typeof(string) || type == typeof(object)) return text;
             if (type == typeof(double)) return double.Parse(text, CultureInfo.InvariantCulture);
-            if (type == typeof(int)) return int.Parse(text, CultureInfo.InvariantCulture);
             if (type == typeof(bool)) return bool.Parse(text);
             if (type.IsEnum) return Enum.Parse(type, text);
-            if (type == typeof(Uri)) return new Uri(text, UriKind.RelativeOrAbsolute);
             if (type == typeof(Duration)) return new Duration(TimeSpan.Parse(text, CultureInfo.InvariantCulture));
             if (type == typeof(Color)) return ParseColor(text);
             if (type == typeof(Brush)) return new SolidColorBrush(ParseColor(text));
-            if (type == typeof(Thickness))
-            {
-                n = Numbers(text);
-                return new Thickness(n[0], n[1], n[2], n[3]);
-            }
             if (type == typeof(Point))
             {
                 n = Numbers(text);
@@ -221,7 +214,7 @@ namespace System.Windows.Markup
             return text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         }
 
-        /// <summary> A colour name of Colors, or #AARRGGBB / #RRGGBB. </summary>
+        /// <summary> A colour name of Colors, or #AARRGGBB. </summary>
         private static Color ParseColor(string text)
         {
             if (!text.StartsWith("#"))
@@ -229,8 +222,7 @@ namespace System.Windows.Markup
                 return (Color)typeof(Colors).GetProperty(text).GetValue(null);
             }
             uint value = uint.Parse(text.Substring(1), NumberStyles.HexNumber);
-            byte alpha = text.Length == 9 ? (byte)(value >> 24) : (byte)255;
-            return Color.FromArgb(alpha, (byte)(value >> 16), (byte)(value >> 8), (byte)value);
+            return Color.FromArgb((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
         }
     }
 }

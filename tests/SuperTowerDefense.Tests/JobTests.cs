@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -376,26 +377,52 @@ namespace SuperTowerDefense.Tests
         }
 
         [Fact]
-        public void MusicFadesBetweenTitleAndGameAndEffectsAreCapped()
+        public void MusicPlaysOnTitleAndInGameAndSoundsFreeTheirSlots()
         {
             var game = new Game();
-            game.StartMap(1);
             var gameMusic = game.Named<MediaElement>("ElementGameMusic");
             var frontMusic = game.Named<MediaElement>("ElementFrontMusic");
+            int frontEnds = 0, gameEnds = 0;
+            frontMusic.MediaEnded += (sender, e) => frontEnds++;
+            gameMusic.MediaEnded += (sender, e) => gameEnds++;
+            game.Tick(5);
+            Assert.True(frontEnds >= 2, "the title music plays and loops");
+
+            game.StartMap(1);
             double front = frontMusic.Volume;
             game.Tick(20);
             Assert.Equal(0.22, gameMusic.Volume, 6);
             Assert.Equal(front - 0.2, frontMusic.Volume, 6);
             game.Tick(100);
             Assert.Equal(0.5, gameMusic.Volume, 6);
+            int ends = gameEnds;
+            frontEnds = 0;
+            game.Tick(5);
+            Assert.True(gameEnds >= ends + 2, "the game music loops");
+            Assert.Equal(0, frontEnds);
 
             var sounds = game.Named<Canvas>("ElementSounds");
+            var playing = (Dictionary<string, int>)typeof(Level).GetField("_soundsPlaying", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.Level);
             int before = sounds.Children.Count;
             for (int i = 0; i < 6; i++)
             {
                 game.Level.PlaySound(SoundType.Hit, "test.mp3");
             }
             Assert.Equal(before + 4, sounds.Children.Count);
+            game.Tick(2);
+            Assert.Equal(0, playing["test.mp3"]);
+            game.Level.PlaySound(SoundType.Hit, "test.mp3");
+            Assert.Equal(1, playing["test.mp3"]);
+            Assert.Equal(before + 4, sounds.Children.Count);
+
+            game.Click("ElementGameMenuButton");
+            game.Click("quitGame");
+            game.Tick(101);
+            ends = gameEnds;
+            frontEnds = 0;
+            game.Tick(5);
+            Assert.Equal(ends, gameEnds);
+            Assert.True(frontEnds >= 2, "the title music plays again");
         }
 
         [Fact]
