@@ -22,15 +22,18 @@ namespace System.Windows.Controls
         public UIElement this[int index] { get { return _items[index]; } }
         public void Add(UIElement element) { _items.Add(element); element.Parent = _owner; }
         public void Insert(int index, UIElement element) { _items.Insert(index, element); element.Parent = _owner; }
-        public bool Remove(UIElement element) { return _items.Remove(element) && Release(element); }
-        public void RemoveAt(int index) { Release(_items[index]); _items.RemoveAt(index); }
-        public void Clear() { _items.ForEach(element => Release(element)); _items.Clear(); }
+        public void RemoveAt(int index) { _items[index].Parent = null; _items.RemoveAt(index); }
+        public void Clear() { _items.ForEach(element => element.Parent = null); _items.Clear(); }
         public bool Contains(UIElement element) { return _items.Contains(element); }
         public IEnumerator<UIElement> GetEnumerator() { return _items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return _items.GetEnumerator(); }
 
-        private static bool Release(UIElement element)
+        public bool Remove(UIElement element)
         {
+            if (!_items.Remove(element))
+            {
+                return false;
+            }
             element.Parent = null;
             return true;
         }

@@ -8,11 +8,10 @@ namespace System.Windows.Media
 {
     public enum Stretch { None, Fill }
 
+    /// <summary> Nothing is drawn and nothing reads a colour back, so a colour keeps no value. </summary>
     public struct Color
     {
-        internal uint Argb { get; private set; }
-
-        public static Color FromArgb(byte a, byte r, byte g, byte b) { return new Color { Argb = (uint)(a << 24 | r << 16 | g << 8 | b) }; }
+        public static Color FromArgb(byte a, byte r, byte g, byte b) { return new Color(); }
     }
 
     public static class Colors
