@@ -312,6 +312,8 @@ namespace SuperTowerDefense.Tests
         {
             string user = "carol" + Guid.NewGuid().ToString("N").Substring(0, 4);
             var game = new Game(user);
+            // The title's own table comes in first, so it cannot land after the saved score's answer.
+            Assert.True(game.WaitFor(() => game.Named<Grid>("highscoresTableContainer").Children.Count > 0));
             game.StartMap(1);
             game.Level.LocalPlayer.Score = 1234;
             LoseTheBase(game);
