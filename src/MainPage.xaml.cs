@@ -594,6 +594,8 @@ namespace SuperTowerDefense
         {
             if (this._level != null)
             {
+                this.KeyDown -= new KeyEventHandler(_level.MainPage_KeyDown);
+                this.KeyUp -= new KeyEventHandler(_level.MainPage_KeyUp);
                 _level.Cleanup();
                 this._level = null;
             }

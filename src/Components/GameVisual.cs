@@ -185,7 +185,7 @@ namespace SuperTowerDefense.Components
 		
 		public bool IsShadowEnabled()
 		{
-			return _shadow != null && _main.Children.Contains(_shadow);
+			return _shadow != null && Children.Contains(_shadow);
 		}
 
 		public void SetShadowEnabledState(bool state, double offset, double opacity)

@@ -196,7 +196,7 @@ namespace SuperTowerDefense.Components
 		{
 			XmlReaderSettings settings = new XmlReaderSettings();
 			settings.XmlResolver = new XmlXapResolver();
-			XmlReader reader = XmlReader.Create(url);
+			using XmlReader reader = XmlReader.Create(url);
 			// A point starts at -32 because cell N is drawn at pixel (N-1)*32. Column 1 therefore
 			// sits at x = 0, and column 0 sits off-screen.
 			Point point = new Point(-32, -32);
@@ -658,11 +658,14 @@ namespace SuperTowerDefense.Components
 			unit.CheckExists -= new GameVisualEventHandler(unit_CheckExists);
 			unit.CheckCellIsEmpty -= new GameVisualEventHandler(unit_CheckCellIsEmpty);
 			unit.CanSeeTarget -= new GameVisualEventHandler(unit_CanSeeTarget);
+            unit.ShouldAttackStaticUnit -= new GameVisualEventHandler(unit_ShouldAttackStaticUnit);
+            unit.RemoveElement -= new GameVisualEventHandler(unit_RemoveElement);
 
 			if (unit is Player)
 			{
 				Player player = (Player)unit;
 				player.DeployUnit -= new EventHandler(player_DeployUnit);
+                player.NewWave -= new EventHandler(player_NewWave);
 			}
 		}
 
@@ -819,11 +822,11 @@ namespace SuperTowerDefense.Components
 
 				if (_gameOverTimer == 0)
 				{
-					// The first remaining player is taken as the winner. With none left the human
-					// lost.
+					// The human won when still among the remaining players. With none left the
+					// human lost.
 					if (_players.Count > 0)
 					{
-						PlayerWon = (_players[0] is HumanPlayer);
+						PlayerWon = _players.Contains(_localPlayer);
 						GameOver(_players[0], EventArgs.Empty);
 					}
 					else

@@ -218,9 +218,8 @@ namespace SuperTowerDefense.Components
         /// <param name="farPlane">far plane</param>
         public static Matrix3D CreateProjection(double fov, double aspect, double nearPlane, double farPlane)
         {
-            // cot(fov/2) sets the scale. Note that xScale is multiplied by aspect here, not
-            // divided by it.
-            double xScale = aspect * (Math.Cos(fov * .5) / Math.Sin(fov * .5));
+            // cot(fov/2) sets the scale; xScale is divided by aspect.
+            double xScale = (Math.Cos(fov * .5) / Math.Sin(fov * .5)) / aspect;
             double yScale = (Math.Cos(fov * .5) / Math.Sin(fov * .5));
             // With the Z column set this way, z = near maps to depth 0 and z = far maps to depth 1
             // after the divide by w = z.
@@ -264,9 +263,7 @@ namespace SuperTowerDefense.Components
 
         public static double DegToRad(double deg)
         {
-            // Casting the factor to float loses precision: 180 degrees gives about 3.14159274, not
-            // exactly pi.
-            return ((deg) * (float)(Math.PI / 180.0));
+            return ((deg) * (Math.PI / 180.0));
         }
 
         public static double RadToDeg(double rad)

@@ -97,9 +97,8 @@ namespace SuperTowerDefense.Components
                             UnitNo += 1;
                             if (UnitNo < Waves[WaveNo].Units.Count)
                             {
-                                // The next delay is always read from the wave's first unit, not
-                                // the one about to deploy.
-                                _ticksTillNextDeploy = Waves[WaveNo].Units[0].Delay;
+                                // The next delay is read from the unit about to deploy.
+                                _ticksTillNextDeploy = Waves[WaveNo].Units[UnitNo].Delay;
                             }
                         }
                     }

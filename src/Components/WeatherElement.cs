@@ -58,7 +58,7 @@ namespace SuperTowerDefense.Components
                 {
                     // Without Repeat, the sprite is hidden once it passes the edge in the
                     // direction it is moving.
-                    if (Direction.Y < 0 && y < -32 || Direction.Y > 0 && y > 516)
+                    if (Direction.Y < 0 && y < -32 || Direction.Y > 0 && y > 416)
                         Image.Visibility = Visibility.Collapsed;
                 }
                 Canvas.SetLeft(Image, x);

@@ -102,6 +102,7 @@ namespace SuperTowerDefense.Tests
 
             GameUnit tower = game.Place(4, 4);
             Assert.NotNull(tower);
+            Assert.True(tower.IsShadowEnabled());
             Assert.Equal(GridElement.Destructable, game.Level.PathFindingMap.Get(4, 4).Type);
             Assert.Equal(850, game.Level.LocalPlayer.Money);
             Assert.Equal("$850", game.Named<TextBlock>("ElementCredits").Text);
@@ -347,6 +348,8 @@ namespace SuperTowerDefense.Tests
             game.StartMap(1);
             CpuPlayer cpu = game.Level.LocalEnemy;
             cpu.Waves.RemoveRange(1, cpu.Waves.Count - 1);
+            // As a map whose CPU row comes before the base's would order them.
+            ((List<Player>)typeof(Level).GetField("_players", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.Level)).Reverse();
             game.Click("ElementSendWaveButton");
             Assert.True(game.TickUntil(() => cpu.WaveNo == 1));
             foreach (var enemy in game.Enemies.ToArray())

@@ -132,11 +132,11 @@ namespace SuperTowerDefense.Tests
             player.Waves.Add(new AttackWave() { Delay = 3, Units = { new WaveUnit(GameUnitType.Bike1, 2, 0, 0), new WaveUnit(GameUnitType.Bike1, 9, 0, 0) } });
             player.Waves.Add(new AttackWave() { Delay = 4, Units = { new WaveUnit(GameUnitType.Tank1, 1, 0, 0) } });
             player.TicksUntilNextWave = 3;
-            for (tick = 1; tick <= 11; tick++)
+            for (tick = 1; tick <= 18; tick++)
             {
                 player.UpdateUnitDeployments();
             }
-            Assert.Equal(new[] { "3:deploy 0.0", "5:deploy 0.1", "6:wave 1", "10:deploy 1.0", "11:wave 2" }, log.Take(5));
+            Assert.Equal(new[] { "3:deploy 0.0", "12:deploy 0.1", "13:wave 1", "17:deploy 1.0", "18:wave 2" }, log.Take(5));
             Assert.Equal(0, player.TicksUntilNextWave);
         }
 
@@ -159,6 +159,10 @@ namespace SuperTowerDefense.Tests
             Assert.Equal(toward.X, facing.X, 6);
             Assert.Equal(toward.Y, facing.Y, 6);
             Assert.Equal(50, Common.GetDistanceValue(1, 1, 4, 3));
+
+            var projection = MatrixUtility.CreateProjection(Math.PI / 2, 2, 1, 100);
+            Assert.Equal(0.5, projection.M11, 9);
+            Assert.Equal(1, projection.M22, 9);
         }
 
         [Fact]
