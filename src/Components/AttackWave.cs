@@ -38,7 +38,7 @@ namespace SuperTowerDefense.Components
 				string[] xPoints = reader.GetAttribute("StartGridX").Split(',');
 				string[] yPoints = reader.GetAttribute("StartGridY").Split(',');
 				// The delay read from XML is halved by the shift, so 100 becomes 50. Unit delays
-				// at line 208 are halved the same way.
+				// are halved the same way.
 				Delay = int.Parse(reader.GetAttribute("Delay")) >> 1;
 				SpeedMultiplier = 1;
 

@@ -126,7 +126,7 @@ namespace SuperTowerDefense.Components
 		public GameVisual(string image, int count, int frameDelay)
 		{
 			_main = new Canvas();
-			// This transform is only a placeholder. Line 402 replaces it with the
+			// This transform is only a placeholder. It is replaced below with the
 			// rotate-then-scale group.
 			_main.RenderTransform = new RotateTransform();
 			

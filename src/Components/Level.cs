@@ -1446,6 +1446,7 @@ namespace SuperTowerDefense.Components
 				item.Rotation = rotation;
 				item.x = x;
 				item.y = y;
+				// A single hit point at the top centre of the bullet.
                 item.CollisionPoints = new Point[1];
                 item.CollisionPoints[0] = new Point(item.Width * 0.5, 0);
 				item.CanElementMove += new GameVisualEventHandler(visual_CanElementMove);
@@ -1464,7 +1465,6 @@ namespace SuperTowerDefense.Components
 					item.y = unit.Owner.y;
 				}
 
-				// A single hit point at the top centre of the bullet.
 				item.ItemsInPath = new List<Collidable>();
 			}
 
