@@ -298,7 +298,7 @@ namespace SuperTowerDefense
         {
             TextBlock b = new TextBlock() { Text = text, FontFamily = new FontFamily("Arial"), FontSize = 16, Foreground = new SolidColorBrush(Colors.White) };
 
-            return (object)b;
+            return b;
         }
 
         void FadeGameIn_Completed(object sender, EventArgs e)
@@ -688,7 +688,6 @@ namespace SuperTowerDefense
         {
             if (sender is HumanPlayer)
             {
-                HumanPlayer player = (HumanPlayer)sender;
                 UpdateCreditsAndScore();
                 UpdateSelectorItems();
             }
@@ -1211,7 +1210,7 @@ namespace SuperTowerDefense
         {
             if (_ticksSinceLastRecordGameStart <= 0)
             {
-                Comms comms = new Comms(new Uri(Common.WebsiteURL + "App_CMS/services/Game.asmx/RegisterGamePlay"), "POST", false, new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("username", Common.Username), new KeyValuePair<string, string>("gamePageID", "580"), new KeyValuePair<string, string>("instanceID", Common.InstanceID.ToString()) });
+                Comms comms = new Comms(new Uri(Common.WebsiteURL + "App_CMS/services/Game.asmx/RegisterGamePlay"), "POST", false, new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("username", Common.Username), new KeyValuePair<string, string>("gamePageID", "580"), new KeyValuePair<string, string>("instanceID", Common.InstanceID) });
                 comms.ResponseComplete += new HttpResponseCompleteEventHandler(EndRecordGamePlay);
                 comms.Execute(null);
                 _ticksSinceLastRecordGameStart = 200;

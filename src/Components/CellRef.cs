@@ -98,7 +98,7 @@ namespace SuperTowerDefense.Components
                 // Inserting at the front reverses the parent walk, so the start cell ends up first
                 // and this cell last.
                 list.Insert(0, cellRef);
-                cellRef = (cellRef.Parent == null) ? null : cellRef.Parent;
+                cellRef = cellRef.Parent;
             }
             return list;
         }

@@ -20,7 +20,7 @@ namespace SuperTowerDefense.Components
 			{
 				// One grid cell is 32 pixels, and cell 1 starts at x 0. Math.Round rounds halves
 				// to even, so x 48 gives cell 2.
-				return (int)Math.Round(((x + 32) / 32) + .0);
+				return (int)Math.Round((x + 32) / 32);
 			}
 			set
 			{
@@ -33,7 +33,7 @@ namespace SuperTowerDefense.Components
 		{
 			get
 			{
-				return (int)Math.Round(((y + 32) / 32) + .0);
+				return (int)Math.Round((y + 32) / 32);
 			}
 			set
 			{

@@ -666,7 +666,7 @@ namespace SuperTowerDefense.Components
 		private void bitmap_ImageOpened(object sender, RoutedEventArgs e)
 		{
 			Image img = (Image)sender;
-			BitmapImage bmp = (BitmapImage)(object)img.Source;
+			BitmapImage bmp = (BitmapImage)img.Source;
 			
 			// Each opened frame image resets the sprite's size to that image's pixel size.
 			Width = bmp.PixelWidth;

@@ -14,7 +14,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Media.Imaging;
 using Liquid;
-using System.Windows;
 using System.Windows.Markup;
 using System.Xml;
 using Liquid.Components;
@@ -1089,8 +1088,8 @@ namespace SuperTowerDefense.Components
             Point nextPoint = unit.Path[0];
 
             // Truncates rather than rounds, unlike the other pixel-to-grid conversions.
-            nextGridX = (int)((((nextPoint).X) + 32) / 32);
-            nextGridY = (int)((((unit.Path[0]).Y) + 32) / 32);
+            nextGridX = (int)((nextPoint.X + 32) / 32);
+            nextGridY = (int)((nextPoint.Y + 32) / 32);
 
             if (nextGridX < 0 || nextGridY < 0)
                 return;
@@ -1123,11 +1122,8 @@ namespace SuperTowerDefense.Components
 			List<GameUnit> list = new List<GameUnit>();
 			double range;
 			CellRef targetRef;
-            int total_units = _units.Count;
             CellRef firstDestructable = null;
             CellRef last = null;
-            if (total_units >= 100)
-                total_units = 99;
 			// Human units skip this. CPU units first try to reach the human base, unless the
 			// random roll sends them at a tower instead.
 			if (!(unit.Root is HumanPlayer) && !ShouldAttackStaticUnit())
@@ -1761,7 +1757,7 @@ namespace SuperTowerDefense.Components
 			foreach (Point point in points)
 			{
 				image = new Image();
-				image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("../images/point.png", UriKind.Relative));
+				image.Source = new BitmapImage(new Uri("../images/point.png", UriKind.Relative));
 				image.Stretch = Stretch.None;
 
 				this._testing.Children.Add(image);

@@ -149,8 +149,7 @@ namespace SuperTowerDefense.Components
         {
             // The product a*b in row-vector form, so a is applied first and b second. The fourth
             // row uses Offset values and M44.
-            Matrix3D m;
-            m = new Matrix3D();
+            Matrix3D m = new Matrix3D();
             m.M11 = a.M11 * b.M11 + a.M12 * b.M21 + a.M13 * b.M31 + a.M14 * b.OffsetX;
             m.M12 = a.M11 * b.M12 + a.M12 * b.M22 + a.M13 * b.M32 + a.M14 * b.OffsetY;
             m.M13 = a.M11 * b.M13 + a.M12 * b.M23 + a.M13 * b.M33 + a.M14 * b.OffsetZ;

@@ -130,7 +130,6 @@ namespace SuperTowerDefense.Components
             // A wave number past the end returns an empty string.
             if (currentWaveNo >= Waves.Count)
             {
-                currentWaveNo = Waves.Count - 1;
                 return img;
             }
 
