@@ -296,9 +296,9 @@ namespace SuperTowerDefense
 
         private object CreateDialogButtonContent(string text)
         {
-            TextBlock b = new TextBlock() { Text = text, FontFamily = new FontFamily("Arial"), FontSize = 16, Foreground = new SolidColorBrush(Colors.White) };
+            TextBlock content = new TextBlock() { Text = text, FontFamily = new FontFamily("Arial"), FontSize = 16, Foreground = new SolidColorBrush(Colors.White) };
 
-            return b;
+            return content;
         }
 
         void FadeGameIn_Completed(object sender, EventArgs e)
@@ -314,7 +314,7 @@ namespace SuperTowerDefense
 
             const int maxRockNo = 30;
 
-            WeatherElement wel;
+            WeatherElement rock;
 
             for (int i = 0; i < maxRockNo; i++)
             {
@@ -322,8 +322,8 @@ namespace SuperTowerDefense
 
                 double dynamicRockSize = Common.Random.NextDouble() + 16; 
                 img = new Image() { Source = new BitmapImage(new Uri("../images/backgrounds/rock" + rockAsset.ToString() + ".png", UriKind.Relative)), Stretch = Stretch.None};
-                ScaleTransform s = new ScaleTransform() { ScaleX = Common.Random.NextDouble() , ScaleY = Common.Random.NextDouble()  };
-                img.RenderTransform = s;
+                ScaleTransform scale = new ScaleTransform() { ScaleX = Common.Random.NextDouble() , ScaleY = Common.Random.NextDouble()  };
+                img.RenderTransform = scale;
 
                 double xPos = Common.Random.Next(546);
                 Canvas.SetLeft(img, xPos);
@@ -331,8 +331,8 @@ namespace SuperTowerDefense
 
                 RockFalls.Children.Add(img);
 
-                wel = new WeatherElement() { Image = img, Direction = new Point((xPos>273?1:-1)*((dynamicRockSize*0.4)), 1+dynamicRockSize), Repeat = false, UseMovement=true };
-                _rockElements.Add(wel);
+                rock = new WeatherElement() { Image = img, Direction = new Point((xPos>273?1:-1)*((dynamicRockSize*0.4)), 1+dynamicRockSize), Repeat = false, UseMovement=true };
+                _rockElements.Add(rock);
             }
         }
 
@@ -470,7 +470,7 @@ namespace SuperTowerDefense
         void UpdateItemPlaceIcons(Point p)
         {
             bool valid = false;
-            CellContent ci;
+            CellContent cell;
             bool occupyingSpace = false;
             GameUnit unitUnderCursor = null;
             int pGridX = 0, pGridY = 0;
@@ -482,7 +482,7 @@ namespace SuperTowerDefense
                     int gridX = (int)(p.X / 32) + 1;
                     int gridY = (int)(p.Y / 32) + 1;
 
-                    ci = _level.PathFindingMap.Get(gridX, gridY);
+                    cell = _level.PathFindingMap.Get(gridX, gridY);
 
                     if (_level.LocalPlayer != null)
                     {
@@ -504,9 +504,9 @@ namespace SuperTowerDefense
                         }
                     }
 
-                    if (ci.Content is GameUnit)
+                    if (cell.Content is GameUnit)
                     {
-                        GameUnit u = (GameUnit)ci.Content;
+                        GameUnit u = (GameUnit)cell.Content;
                         if (u.MovementType == GameUnitMovementType.Static)
                         {
                             occupyingSpace = true;
@@ -531,7 +531,7 @@ namespace SuperTowerDefense
 
                             if (_level.LocalPlayer.Money >= _toBuild.Cost && _level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Empty)
                             {
-                                valid = (ci.Type == GridElement.Empty || ci.Type == GridElement.Object);
+                                valid = (cell.Type == GridElement.Empty || cell.Type == GridElement.Object);
                             }
                             else
                             {
@@ -705,12 +705,11 @@ namespace SuperTowerDefense
         {
             List<BuildItem> buildables = new List<BuildItem>();
 
-            int a = 0;
-            int b = 0;
+            int column = 0;
+            int row = 0;
             SelectorItem item;
 
-            Image imgControl;
-            Grid containerImg;
+            Grid container;
             TextBlock tb;
             
             buildables.Add(new BuildItem("turret2_1.png", "turret2b_1.png", "Machine Gun", string.Empty, GameUnitType.MachineGun, 150, Targets.All, 0.14, 150, 0, 7));
@@ -724,16 +723,14 @@ namespace SuperTowerDefense
 
             foreach (BuildItem buildable in buildables)
             {
-                containerImg = new Grid();
+                container = new Grid();
 
-                Image container = new Image() {Source = new BitmapImage(new Uri("../images/" + buildable.BaseImage, UriKind.Relative)), Width=24, Height=24, Stretch=Stretch.Fill, VerticalAlignment=VerticalAlignment.Top };
-                imgControl = container;
-                containerImg.Children.Add(imgControl);
+                Image image = new Image() {Source = new BitmapImage(new Uri("../images/" + buildable.BaseImage, UriKind.Relative)), Width=24, Height=24, Stretch=Stretch.Fill, VerticalAlignment=VerticalAlignment.Top };
+                container.Children.Add(image);
 
-                container = new Image() { Source = new BitmapImage(new Uri("../images/" + buildable.Image, UriKind.Relative)), Width = 24, Height = 24, Stretch = Stretch.Fill, VerticalAlignment = VerticalAlignment.Top };
-                imgControl = container;
-                item = new SelectorItem(containerImg) { Object = buildable, Width = 40, Height=40, Margin = new Thickness(0,0,1,0) };
-                containerImg.Children.Add(imgControl);
+                image = new Image() { Source = new BitmapImage(new Uri("../images/" + buildable.Image, UriKind.Relative)), Width = 24, Height = 24, Stretch = Stretch.Fill, VerticalAlignment = VerticalAlignment.Top };
+                item = new SelectorItem(container) { Object = buildable, Width = 40, Height=40, Margin = new Thickness(0,0,1,0) };
+                container.Children.Add(image);
 
                 tb = new TextBlock();
                 tb.FontFamily = new FontFamily("Arial");
@@ -744,16 +741,16 @@ namespace SuperTowerDefense
                 tb.TextAlignment = TextAlignment.Center;
                 tb.TextWrapping = TextWrapping.Wrap;
                 tb.Foreground = Application.Current.Resources["UnitItemTextColor"] as Brush; 
-                containerImg.Children.Add(tb);
+                container.Children.Add(tb);
                 
-                item.SetValue(Canvas.LeftProperty, (double)(a * 40));
-                item.SetValue(Canvas.TopProperty, (double)(b * 40));
+                item.SetValue(Canvas.LeftProperty, (double)(column * 40));
+                item.SetValue(Canvas.TopProperty, (double)(row * 40));
 
-                a++;
-                if (a > 6)
+                column++;
+                if (column > 6)
                 {
-                    a = 0;
-                    b++;
+                    column = 0;
+                    row++;
                 }
 
                 item.Selected += new EventHandler(item_Selected);
@@ -978,10 +975,10 @@ namespace SuperTowerDefense
 
         private void AddNextWaveToWaveFuture(Player player)
         {
-            int ptr = player.WaveNo + 4;
-            if (ptr < player.Waves.Count)
+            int waveNo = player.WaveNo + 4;
+            if (waveNo < player.Waves.Count)
             {
-                string imgname = player.GetWaveUnitImage(ptr);
+                string imgname = player.GetWaveUnitImage(waveNo);
                 if (imgname.Length > 0)
                 {
                     CreateWaveFutureUnit(imgname, 150);
@@ -993,7 +990,7 @@ namespace SuperTowerDefense
         {
             int currentWave = player.WaveNo;
             double dx = 0;
-            int ptr = 0;
+            int waveNo = 0;
             ElementWaveFuture.Children.Clear();
 
             Target selectedLayer = new Target() {Visibility=Visibility.Visible};
@@ -1004,8 +1001,8 @@ namespace SuperTowerDefense
 
             for (int i = 0; i < 5; i++)
             {
-                ptr = currentWave + i;
-                string imgname = player.GetWaveUnitImage(ptr);
+                waveNo = currentWave + i;
+                string imgname = player.GetWaveUnitImage(waveNo);
                 if (imgname.Length > 0)
                 {
                     CreateWaveFutureUnit(imgname, dx);

@@ -310,7 +310,7 @@ namespace SuperTowerDefense.Components
 			
 			// Frame numbers index _main.Children directly, so the frame images must be the first
 			// children, in order.
-			UIElement t1 = _main.Children[Frames[CurrentFrame]];
+			UIElement shownFrame = _main.Children[Frames[CurrentFrame]];
 			
 			// A nonzero Wait holds the current frame for that many calls.
 			if (Wait == 0)
@@ -366,13 +366,13 @@ namespace SuperTowerDefense.Components
 				}
 			}
 			
-			UIElement t2 = _main.Children[Frames[CurrentFrame]];
+			UIElement nextFrame = _main.Children[Frames[CurrentFrame]];
 			
 			// Visibility changes only when the shown image actually changes.
-			if (t1 != t2)
+			if (shownFrame != nextFrame)
 			{
-				t1.Visibility = Visibility.Collapsed;
-				t2.Visibility = Visibility.Visible;
+				shownFrame.Visibility = Visibility.Collapsed;
+				nextFrame.Visibility = Visibility.Visible;
 			}
 		}
 		
@@ -566,18 +566,18 @@ namespace SuperTowerDefense.Components
 			Matrix3D rotationMatrix = MatrixUtility.CreateRotationY(MatrixUtility.DegToRad(-Rotation));
 			List<Point> result = new List<Point>();
 			
-			double half0 = Width * .5;
-			double half1 = Height * .5;
+			double halfWidth = Width * .5;
+			double halfHeight = Height * .5;
 			
 			for (int i = startPointIndex; i < startPointIndex + length; i++)
 			{
 				Point point = CollisionPoints[i];
 				// Points are rotated about the sprite's centre, then shifted back to top-left
 				// coordinates.
-				point3 = new Point3(point.X - half0, 0, point.Y - half1);
+				point3 = new Point3(point.X - halfWidth, 0, point.Y - halfHeight);
 				point3 = MatrixUtility.ApplyMatrixToVector(point3, rotationMatrix);
 				
-				result.Add(new Point(point3.X + half0, point3.Z + half1));
+				result.Add(new Point(point3.X + halfWidth, point3.Z + halfHeight));
 			}
 
 			return result;
@@ -602,30 +602,28 @@ namespace SuperTowerDefense.Components
 		public Image AddImage(string image, bool prepend)
 		{
 			BitmapImage bitmap = new BitmapImage(new Uri(image, UriKind.Relative));
-			Image img1;
-			
-			img1 = new Image()
+			Image img = new Image()
 			{	Source = bitmap,
 				Stretch = Stretch.None,
 				Visibility = Visibility.Collapsed,
 			};
 			
-			img1.ImageFailed += new EventHandler<ExceptionRoutedEventArgs>(img1_ImageFailed);
-			img1.ImageOpened += new EventHandler<RoutedEventArgs>(bitmap_ImageOpened);
+			img.ImageFailed += new EventHandler<ExceptionRoutedEventArgs>(img_ImageFailed);
+			img.ImageOpened += new EventHandler<RoutedEventArgs>(img_ImageOpened);
 			
 			if (!prepend)
 			{
-				_main.Children.Add(img1);
+				_main.Children.Add(img);
 			}
 			else
 			{
-				_main.Children.Insert(0, img1);
+				_main.Children.Insert(0, img);
 			}
 			
-			return img1;
+			return img;
 		}
 		
-		private void img1_ImageFailed(object sender, ExceptionRoutedEventArgs e)
+		private void img_ImageFailed(object sender, ExceptionRoutedEventArgs e)
 		{
 		}
 		
@@ -663,7 +661,7 @@ namespace SuperTowerDefense.Components
 			Children.Clear();
 		}
 
-		private void bitmap_ImageOpened(object sender, RoutedEventArgs e)
+		private void img_ImageOpened(object sender, RoutedEventArgs e)
 		{
 			Image img = (Image)sender;
 			BitmapImage bmp = (BitmapImage)img.Source;

@@ -717,9 +717,9 @@ namespace SuperTowerDefense.Components
                     {
                         // Pixel to grid is the inverse of the (N-1)*32 layout, so a path point at
                         // x = 64 maps to column 3.
-                        int GridX = (int)Math.Round((enemy.Path[i].X + 32) / 32);
-                        int GridY = (int)Math.Round((enemy.Path[i].Y + 32) / 32);
-                        if (gridX == GridX && gridY == GridY)
+                        int pathGridX = (int)Math.Round((enemy.Path[i].X + 32) / 32);
+                        int pathGridY = (int)Math.Round((enemy.Path[i].Y + 32) / 32);
+                        if (gridX == pathGridX && gridY == pathGridY)
                         {
                             unit_SelectEnemy(enemy, new GameVisualEventArgs());
                             break;
@@ -1229,7 +1229,7 @@ namespace SuperTowerDefense.Components
 			}
 
 			// Sorts by ascending GCost, so the nearest candidate comes first.
-			list.Sort(new Comparison<GameUnit>(SortDestructablesByDistanceCallbackDesc));
+			list.Sort(new Comparison<GameUnit>(SortDestructablesByDistanceCallback));
 			unit.SelectNextTarget(list);
 
             // Only CPU units get a path to the chosen target. Towers do not move.
@@ -1265,7 +1265,7 @@ namespace SuperTowerDefense.Components
 					list.Add(item);
 				}
 
-				list.Sort(new Comparison<GameUnit>(SortDestructablesByDistanceCallbackDesc));
+				list.Sort(new Comparison<GameUnit>(SortDestructablesByDistanceCallback));
 				unit.SelectNextTarget(list);
 
 				if (unit.Root != _localPlayer && unit.Enemy != null)
@@ -1279,7 +1279,7 @@ namespace SuperTowerDefense.Components
 		/// <summary>
 		/// Ascending order: the smallest distance comes first.
 		/// </summary>
-		private int SortDestructablesByDistanceCallbackDesc(Destructable a, Destructable b)
+		private int SortDestructablesByDistanceCallback(Destructable a, Destructable b)
 		{
 			return a.GCost.CompareTo(b.GCost);
 		}
@@ -1489,13 +1489,13 @@ namespace SuperTowerDefense.Components
 				{
 					target.WeaponHit(bullet);
 					CreateExplosion(bullet.x, bullet.y, 0, bullet.GetExplosionScale(), bullet.Type);
-					PlayBulleHitSound(bullet);
+					PlayBulletHitSound(bullet);
                     UpdatePanel(_localPlayer, EventArgs.Empty);
                 }
 			}
 		}
 
-		private void PlayBulleHitSound(Bullet bullet)
+		private void PlayBulletHitSound(Bullet bullet)
 		{
 			if (bullet.Type == WeaponType.Rocket)
 			{
@@ -1606,7 +1606,7 @@ namespace SuperTowerDefense.Components
 					(destructable.Direction.Y * 0.25) + ((Common.Random.NextDouble() * 1.0) - 0.5));
 				item.Speed = new Point(destructable.Speed.X * 2 + Common.Random.NextDouble() * 10, destructable.Speed.Y * 2 + Common.Random.NextDouble() * 10);
 				item.RemoveElement += new GameVisualEventHandler(exp_RemoveElement);
-				item.CreateExplosion += new EventHandler(deb_CreateExplosion);
+				item.CreateExplosion += new EventHandler(debris_CreateExplosion);
 
 				if (destructable is Player)
 				{
@@ -1632,7 +1632,7 @@ namespace SuperTowerDefense.Components
 			}
 		}
 
-		private void deb_CreateExplosion(object sender, EventArgs e)
+		private void debris_CreateExplosion(object sender, EventArgs e)
 		{
 			Debris debris = (Debris)sender;
 			double scale = 0.2 + (Common.Random.NextDouble() * 0.2);

@@ -181,20 +181,19 @@ namespace SuperTowerDefense.Components
         public static Point3 TransformTo2D(Point3 v, Matrix3D m, Size screen)
         {
             Point3 v2d = new Point3();
-            // Multiplies the point as a row vector (x,y,z,1) by m; num4 is the w value used for
-            // the perspective divide.
-            double num = ((m.M11 * v.X) + (m.M21 * v.Y)) + (m.M31 * v.Z) + m.OffsetX;
-            double num2 = ((m.M12 * v.X) + (m.M22 * v.Y)) + (m.M32 * v.Z) + m.OffsetY;
-            double num3 = ((m.M13 * v.X) + (m.M23 * v.Y)) + (m.M33 * v.Z) + m.OffsetZ;
-            double num4 = ((m.M14 * v.X) + (m.M24 * v.Y)) + (m.M34 * v.Z) + m.M44;
+            // Multiplies the point as a row vector (x,y,z,1) by m; w is the value used for the
+            // perspective divide.
+            double x = ((m.M11 * v.X) + (m.M21 * v.Y)) + (m.M31 * v.Z) + m.OffsetX;
+            double y = ((m.M12 * v.X) + (m.M22 * v.Y)) + (m.M32 * v.Z) + m.OffsetY;
+            double w = ((m.M14 * v.X) + (m.M24 * v.Y)) + (m.M34 * v.Z) + m.M44;
 
             double tempX = 0;
             double tempY = 0;
             // When w is 0 the divide is skipped, and the point maps to the screen centre.
-            if (num4 != 0.0)
+            if (w != 0.0)
             {
-                tempX = num / num4;
-                tempY = num2 / num4;
+                tempX = x / w;
+                tempY = y / w;
             }
 
             // Maps -1..1 to 0..width. Y is flipped so that +1 is at the top: tempY = 1 gives a Y
@@ -203,7 +202,7 @@ namespace SuperTowerDefense.Components
             v2d.Y = (1 - tempY) * (screen.Height * 0.5);
             // Z holds the w value before the divide, so callers can use it for depth or to test
             // which side of the camera a point is on.
-            v2d.Z = num4;
+            v2d.Z = w;
 
             return v2d;
         }
@@ -243,19 +242,19 @@ namespace SuperTowerDefense.Components
         /// <param name="m">matrix</param>
         public static Point3 ApplyMatrixToVector(Point3 v, Matrix3D m)
         {
-            double num;
-            Point3 v2d = new Point3(v.X, v.Y, v.Z);
-            v.X = ((v2d.X * m.M11) + (v2d.Y * m.M21) + (v2d.Z * m.M31)) + m.OffsetX;
-            v.Y = ((v2d.X * m.M12) + (v2d.Y * m.M22) + (v2d.Z * m.M32)) + m.OffsetY;
-            v.Z = ((v2d.X * m.M13) + (v2d.Y * m.M23) + (v2d.Z * m.M33)) + m.OffsetZ;
-            num = ((v2d.X * m.M14) + (v2d.Y * m.M24) + (v2d.Z * m.M34)) + m.M44;
+            double w;
+            Point3 original = new Point3(v.X, v.Y, v.Z);
+            v.X = ((original.X * m.M11) + (original.Y * m.M21) + (original.Z * m.M31)) + m.OffsetX;
+            v.Y = ((original.X * m.M12) + (original.Y * m.M22) + (original.Z * m.M32)) + m.OffsetY;
+            v.Z = ((original.X * m.M13) + (original.Y * m.M23) + (original.Z * m.M33)) + m.OffsetZ;
+            w = ((original.X * m.M14) + (original.Y * m.M24) + (original.Z * m.M34)) + m.M44;
             // Divides by w only when w is not 0; otherwise the point comes back without the
             // divide.
-            if (num != 0.0)
+            if (w != 0.0)
             {
-                v.X /= num;
-                v.Y /= num;
-                v.Z /= num;
+                v.X /= w;
+                v.Y /= w;
+                v.Z /= w;
             }
             return v;
         }

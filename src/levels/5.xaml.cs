@@ -61,8 +61,8 @@ namespace SuperTowerDefense.levels
         /// </summary>
         private void SetupVent(double x, double y)
         {
-            int c = 5 + Common.Random.Next(4);
-            for (int i = 0; i < c; i++)
+            int count = 5 + Common.Random.Next(4);
+            for (int i = 0; i < count; i++)
             {
                 double direction = 2;
                 double baseScale = 0.009;

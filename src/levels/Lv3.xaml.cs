@@ -30,38 +30,38 @@ namespace SuperTowerDefense.levels
 		
 		private void Setup()
 		{
-			Image e;
+			Image flake;
 			WeatherElement item;
 			double speed;
-			int tmp;
+			int flakeImageNo;
 			
 			// snow
 			for (int i = 0; i < 40; i++)
 			{
-				tmp = 1;
+				flakeImageNo = 1;
 				// Speed falls in the range 6 to 7; the lower half picks the second flake image, so
 				// the two images tell slow flakes from fast ones.
 				speed = Common.Random.NextDouble() + 6;
 				
 				if (speed < 6.5)
 				{
-					tmp = 2;
+					flakeImageNo = 2;
 				}
 				
-				e = new Image()
-				{	Source = new BitmapImage(new Uri("../images/backgrounds/flakes" + tmp + ".png", UriKind.Relative)),
+				flake = new Image()
+				{	Source = new BitmapImage(new Uri("../images/backgrounds/flakes" + flakeImageNo + ".png", UriKind.Relative)),
 					Stretch = Stretch.None,
 				};
 				
 				// Start positions are spread over a 670 by 416 area of the flakes layer.
-				Canvas.SetLeft(e, Common.Random.Next(670));
-				Canvas.SetTop(e, Common.Random.Next(416));
-				flakes.Children.Add(e);
+				Canvas.SetLeft(flake, Common.Random.Next(670));
+				Canvas.SetTop(flake, Common.Random.Next(416));
+				flakes.Children.Add(flake);
 				
 				// Each flake drifts left and down at equal rates on both axes; for example, speed
 				// 6.3 gives a direction of (-7.3, 7.3).
 				item = new WeatherElement()
-				{	Image = e,
+				{	Image = flake,
 					Direction = new Point(-1 - speed, 1 + speed),
 					Repeat = true,
 					UseMovement = true,
