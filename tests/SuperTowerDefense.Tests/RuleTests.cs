@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SuperTowerDefense.Tests
 {
-    /// <summary> The rules the jobs rest on. </summary>
+    /// <summary> The rules that play rests on. </summary>
     public class RuleTests
     {
         private static PathFindingMap OpenMap()

@@ -12,8 +12,8 @@ using Xunit;
 
 namespace SuperTowerDefense.Tests
 {
-    /// <summary> One test a job, through the game as the host starts and drives it. </summary>
-    public class JobTests
+    /// <summary> What a player does, through the game as the host starts and drives it. </summary>
+    public class PlayTests
     {
         private static string[] TableRows(Game game)
         {
